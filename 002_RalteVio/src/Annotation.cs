@@ -29,7 +29,7 @@ abstract class Shape
         return new PointF(a.X + (float)(Math.Cos(angle) * len), a.Y + (float)(Math.Sin(angle) * len));
     }
 
-    public static RectangleF Norm(PointF a, PointF b, bool square)
+    public static RectangleF Norm(PointF a, PointF b, bool square = false)
     {
         float w = b.X - a.X, h = b.Y - a.Y;
         // In square mode both sides take the longer length and keep their drag direction; a zero

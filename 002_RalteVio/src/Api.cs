@@ -48,7 +48,7 @@ static class Api
     {
         var handler = new HttpClientHandler
         {
-            AutomaticDecompression = DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             UseCookies = false,
         };
         // The long timeout gives large uploads on slow connections time to finish.

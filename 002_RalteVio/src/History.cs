@@ -59,7 +59,7 @@ internal static class History
             // leave a half-written history.
             var tmp = FilePath + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(_items, Opt), Encoding.UTF8);
-            File.Move(tmp, FilePath, true);
+            if (File.Exists(FilePath)) File.Replace(tmp, FilePath, null); else File.Move(tmp, FilePath);
         }
         catch (Exception ex) { Program.Log("Gecmis kaydedilemedi: " + ex.Message); }
     }

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace RalteVio;
 
 /// Icon + gradient squircle - the main app icon, rendered live.
-internal sealed class IconBadge : Control
+internal class IconBadge : Control
 {
     public string Glyph { get; set; }
 

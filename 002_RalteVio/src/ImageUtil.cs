@@ -52,7 +52,7 @@ internal static class ImageUtil
     }
 
     /// <summary>A thumbnail that fits inside the given box.</summary>
-    public static Bitmap Thumb(Bitmap b, int maxW, int maxH)
+    public static Bitmap Thumb(Bitmap b, int maxW = 320, int maxH = 200)
     {
         // Scale that fits both limits, capped at 1 so small images are never enlarged; e.g.
         // 1920x1080 in 320x200 gives 0.1667, a 320x180 thumbnail.

@@ -638,7 +638,7 @@ internal sealed class MainForm : Form
         var open = new ModernButton { Glyph = "\uE838", Location = new Point(296, 0), Size = new Size(44, 32) };
         pick.Click += (_, _) =>
         {
-            using var dlg = new FolderBrowserDialog { SelectedPath = S.SaveFolder, Description = "Kayıt klasörünü seçin", UseDescriptionForTitle = true };
+            using var dlg = new FolderBrowserDialog { SelectedPath = S.SaveFolder, Description = "Kayıt klasörünü seçin" };
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
                 // The setting is updated only when the dialog returns OK. Cancelling keeps the

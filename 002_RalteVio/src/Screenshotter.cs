@@ -3,9 +3,6 @@ using System.Drawing.Imaging;
 
 namespace RalteVio;
 
-/// <summary>Eylem sonucu.</summary>
-enum CaptureAction { Copy, Save, Upload }
-
 sealed class CaptureResult
 {
     public CaptureAction Action;
