@@ -192,6 +192,9 @@ internal sealed class CaptureOverlay : Form
         Text = "RalteVio";
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Opaque, true);
         DoubleBuffered = true;
+        // Mono's double buffer loses whole-window paints drawn with SourceCopy, so there the overlay
+        // paints straight to the window.
+        if (Type.GetType("Mono.Runtime") != null) { SetStyle(ControlStyles.OptimizedDoubleBuffer, false); DoubleBuffered = false; }
         Bounds = vb;
         Cursor = Cursors.Cross;
 

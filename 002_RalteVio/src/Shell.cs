@@ -35,7 +35,13 @@ internal static class Shell
 /// <summary>The clipboard, retried a few times because another program may hold it open.</summary>
 internal static class ClipboardHelper
 {
-    public static bool SetImage(Bitmap bmp) => Try(() => Clipboard.SetImage(bmp));
+    /// <summary>The clipboard gets its own copy: Mono serves the image only when it is asked for,
+    /// after the caller has freed its bitmap.</summary>
+    public static bool SetImage(Bitmap bmp)
+    {
+        var copy = ImageUtil.Clone(bmp);
+        return Try(() => Clipboard.SetImage(copy));
+    }
 
     public static bool SetText(string text) => !string.IsNullOrEmpty(text) && Try(() => Clipboard.SetText(text));
 
