@@ -7,28 +7,37 @@ using Microsoft.Win32;
 
 namespace RalteVio;
 
-/// <summary>Opens links, folders and files with what the system has for them.</summary>
+/// <summary>
+/// Opens links, folders and files with what the system has for them: Windows' shell, elsewhere
+/// xdg-open, the desktop's own opener.
+/// </summary>
 internal static class Shell
 {
-    public static void OpenUrl(string url) => Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+    public static void OpenUrl(string url) => Open(url);
 
     public static void OpenFolder(string path)
     {
         try { Directory.CreateDirectory(path); } catch { }
-        Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        Open(path);
     }
 
-    /// <summary>Shows a saved file selected in Explorer; without Explorer, opens its folder.</summary>
+    /// <summary>Shows a saved file selected in Explorer; elsewhere opens its folder.</summary>
     public static void SelectFile(string path)
     {
-        try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = false })?.Dispose(); }
-        catch { OpenFolder(Path.GetDirectoryName(path) ?? "."); }
+        if (IsWindows) Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\""));
+        else OpenFolder(Path.GetDirectoryName(path) ?? ".");
     }
+
+    private static void Open(string target) => Start(IsWindows
+        ? new ProcessStartInfo(target) { UseShellExecute = true }
+        : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
 
     private static void Start(ProcessStartInfo psi)
     {
         try { Process.Start(psi)?.Dispose(); }
-        catch (Exception ex) { Program.Log("Acilamadi: " + psi.FileName + ": " + ex.Message); }
+        catch (Exception ex) { Program.Log("Acilamadi: " + psi.FileName + " " + psi.Arguments + ": " + ex.Message); }
     }
 }
 
