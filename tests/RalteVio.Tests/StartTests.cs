@@ -14,9 +14,7 @@ public class StartTests
     [Fact]
     public void TrayStart_SecondStartShowsMainWindow_ExitEndsIt()
     {
-        var app = new Thread(() => Program.Main(new[] { "--tray" }));
-        app.SetApartmentState(ApartmentState.STA);
-        app.Start();
+        var app = Ui.Start(() => Program.Main(new[] { "--tray" }));
         Assert.True(SpinWait.SpinUntil(() => TrayApp.Instance != null, 20000), "RalteVio did not start");
         Thread.Sleep(1000);
         Assert.False(MainShown());
@@ -26,7 +24,7 @@ public class StartTests
         Assert.True(SpinWait.SpinUntil(MainShown, 10000), "the main window did not open");
 
         Program.Main(new[] { "--exit" });
-        Assert.True(app.Join(10000), "--exit did not end RalteVio");
+        Assert.True(app.Wait(10000), "--exit did not end RalteVio");
         Assert.True(File.Exists(Path.Combine(Program.DataDir, "settings.json")));
         Assert.Contains("basladi", File.ReadAllText(Path.Combine(Program.DataDir, "log.txt")));
     }
