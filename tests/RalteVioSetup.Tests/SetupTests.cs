@@ -12,8 +12,14 @@ namespace DalvoFen.Tests;
 public class SetupTests
 {
     // dotnet test runs RalteVio.Tests at the same time under the same HOME. A config folder of its
-    // own (Mono reads XDG_CONFIG_HOME) gives this process its own RalteVio data folder and pipe.
-    static SetupTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config-setup-tests"));
+    // own (Mono reads XDG_CONFIG_HOME) gives this process its own RalteVio data folder and pipe, and
+    // a task folder of its own keeps the two apart in the schtasks stand-in.
+    static SetupTests()
+    {
+        string own = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".setup-tests");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(own, "config"));
+        Environment.SetEnvironmentVariable("SCHTASKS_DIR", Path.Combine(own, "tasks"));
+    }
 
     private static string Desktop => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "RalteVio.url");
     private static string Menu => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "RalteVio.url");
