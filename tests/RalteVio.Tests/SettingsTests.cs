@@ -93,6 +93,7 @@ public class SettingsTests
             bool was = s.ShowNotifications;
             try
             {
+                ToastForm.CloseCurrent();
                 s.ShowNotifications = false;
                 Assert.Null(ToastForm.Notify(ToastKind.Success, "Kaydedildi", "a.png"));
                 Assert.False(ToastForm.IsShowing);
