@@ -8,8 +8,7 @@ namespace RalteVio.Tests;
 
 /// <summary>
 /// Runs test bodies on one STA thread with a Windows Forms message loop, as the app runs. Mono's
-/// Windows Forms hangs when a second UI thread's loop ends, so every test shares this one; a loop
-/// that the program itself runs (Program.Main) nests inside it, and the outer loop starts again.
+/// Windows Forms hangs when a second UI thread's loop ends, so every test shares this one.
 /// </summary>
 internal static class Ui
 {
@@ -25,24 +24,12 @@ internal static class Ui
             _invoker = new Control();
             _invoker.CreateControl();
             ready.Set();
-            while (true) Application.Run();
+            Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
         return _invoker!;
-    }
-
-    /// <summary>Starts an action on the UI thread; the task ends when the action returns.</summary>
-    public static Task Start(Action action)
-    {
-        var done = new TaskCompletionSource<bool>();
-        Invoker().BeginInvoke(new Action(() =>
-        {
-            try { action(); done.SetResult(true); }
-            catch (Exception e) { done.SetException(e); }
-        }));
-        return done.Task;
     }
 
     public static void Run(Func<Task> body, int timeoutMs = 90000)
