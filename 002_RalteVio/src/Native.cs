@@ -10,7 +10,7 @@ namespace RalteVio;
 /// </summary>
 internal static class Native
 {
-    private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+    internal static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
     /// <summary>The one place that decides: the Win32 call on Windows, the failure value elsewhere.</summary>
     internal static T Call<T>(Func<T> win32, T failure) => IsWindows ? win32() : failure;

@@ -13,8 +13,6 @@ namespace RalteVio;
 /// </summary>
 internal static class Shell
 {
-    private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-
     public static void OpenUrl(string url) => Open(url);
 
     public static void OpenFolder(string path)
@@ -26,11 +24,11 @@ internal static class Shell
     /// <summary>Shows a saved file selected in Explorer; elsewhere opens its folder.</summary>
     public static void SelectFile(string path)
     {
-        if (IsWindows) Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\""));
+        if (Native.IsWindows) Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\""));
         else OpenFolder(Path.GetDirectoryName(path) ?? ".");
     }
 
-    private static void Open(string target) => Start(IsWindows
+    private static void Open(string target) => Start(Native.IsWindows
         ? new ProcessStartInfo(target) { UseShellExecute = true }
         : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
 
