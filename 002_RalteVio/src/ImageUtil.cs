@@ -46,8 +46,8 @@ internal static class ImageUtil
         // Any extension other than .jpg or .jpeg is saved as PNG bytes, whatever the extension
         // says.
         var bytes = ext is ".jpg" or ".jpeg" ? ToJpeg(b, jpegQuality) : ToPng(b);
-        // A bare file name has no directory part, so "." is used and the call creates nothing.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        // A bare file name has an empty directory part, so "." is used and the call creates nothing.
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
         File.WriteAllBytes(path, bytes);
     }
 

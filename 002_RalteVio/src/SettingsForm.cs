@@ -41,10 +41,10 @@ internal class HotkeyBox : TextBox
     }
 
     /// <summary>
-    /// Every key, including arrows and Enter, reaches OnKeyDown instead of being used for
+    /// Every key but Tab, including arrows and Enter, reaches OnKeyDown instead of being used for
     /// navigation.
     /// </summary>
-    protected override bool IsInputKey(Keys keyData) => true;
+    protected override bool IsInputKey(Keys keyData) => (keyData & Keys.KeyCode) != Keys.Tab;
 
     /// <summary>
     /// Only Tab goes to base processing, so focus can still move. All other command keys, including

@@ -25,7 +25,7 @@ internal static class Shell
     public static void SelectFile(string path)
     {
         if (Native.IsWindows) Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\""));
-        else OpenFolder(Path.GetDirectoryName(path) ?? ".");
+        else OpenFolder(Path.GetDirectoryName(path) is { Length: > 0 } dir ? dir : ".");
     }
 
     private static void Open(string target) => Start(Native.IsWindows

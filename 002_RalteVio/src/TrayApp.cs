@@ -72,6 +72,12 @@ namespace RalteVio
             var m = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), ShowImageMargin = false, Font = new Font("Segoe UI", 9.5f) };
             m.Opening += (s, e) =>
             {
+                foreach (var old in m.Items.Cast<ToolStripItem>().ToArray())
+                {
+                    // The submenu goes with its item; Mono leaves it to the caller.
+                    if (old is ToolStripDropDownItem { HasDropDownItems: true } sub) sub.DropDown.Dispose();
+                    old.Dispose();
+                }
                 m.Items.Clear();
                 m.Items.Add(MenuItem("Alan seç   " + Hk(S.HotkeyRegion), () => StartCapture(CaptureMode.Region, 0, true)));
                 m.Items.Add(MenuItem("Tam ekran   " + Hk(S.HotkeyFull), () => StartCapture(CaptureMode.Full, 0, true)));

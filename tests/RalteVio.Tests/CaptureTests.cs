@@ -100,6 +100,11 @@ public class CaptureTests
             using var saved = new Bitmap(file);
             Assert.Equal(new Size(160, 120), saved.Size);
             Assert.True(saved.GetPixel(80, 60).R > 180); // the red half, through JPEG
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try { ImageUtil.Save(saved, "bare.png", 90); } // a bare file name lands in the current folder
+            finally { Environment.CurrentDirectory = cwd; }
+            Assert.True(File.Exists(Path.Combine(folder, "bare.png")));
         }
         finally { (S.QuickSave, S.ImageFormat, S.SaveFolder) = (quick, fmt, dir); }
     }

@@ -78,6 +78,11 @@ public class IntegrationTests
             Assert.Equal("Ctrl + Shift + F5", ((List<Tile>)Ui.Field(form, "_tiles")!)[1].Sub);
             Input.Key(box, Keys.Back);
             Assert.True(SettingsStore.Load().HotkeyFull.IsEmpty);
+            form.SelectPage("settings");
+            box.Focus();
+            var tab = Message.Create(box.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Tab, IntPtr.Zero);
+            Assert.True(box.PreProcessMessage(ref tab)); // Tab moves the focus on instead of being recorded
+            Assert.False(box.Focused);
             Ui.Call(box, "OnLeave", EventArgs.Empty);
             Assert.False(app.HotkeysSuspended);
             S.HotkeyFull = old;
