@@ -54,7 +54,7 @@ namespace DalvoFen {
         /// program, runs RalteVio as well.
         /// </summary>
         public static bool RuntimeInstalled() {
-            if (Type.GetType("Mono.Runtime") != null) return true;
+            if (Native.IsMono) return true;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
                 return key?.GetValue("Release") is int release && release >= 528040;
         }

@@ -194,7 +194,7 @@ internal sealed class CaptureOverlay : Form
         DoubleBuffered = true;
         // Mono's double buffer loses whole-window paints drawn with SourceCopy, so there the overlay
         // paints straight to the window.
-        if (Type.GetType("Mono.Runtime") != null) { SetStyle(ControlStyles.OptimizedDoubleBuffer, false); DoubleBuffered = false; }
+        if (Native.IsMono) { SetStyle(ControlStyles.OptimizedDoubleBuffer, false); DoubleBuffered = false; }
         Bounds = vb;
         Cursor = Cursors.Cross;
 

@@ -672,7 +672,7 @@ internal sealed class MainForm : Form
         // and saves.
         tb.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; ActiveControl = null; } };
         // Mono's Windows Forms ignores ActiveControl = null, so there Enter moves the focus on instead.
-        if (Type.GetType("Mono.Runtime") != null) tb.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) SelectNextControl(tb, true, true, true, true); };
+        if (Native.IsMono) tb.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) SelectNextControl(tb, true, true, true, true); };
         tb.Leave += (_, _) =>
         {
             string v = tb.Text.Trim().TrimEnd('/');

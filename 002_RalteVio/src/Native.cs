@@ -12,6 +12,9 @@ internal static class Native
 {
     internal static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
+    /// <summary>Mono's Windows Forms runs the program; its quirks are worked around where this is asked.</summary>
+    internal static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
     /// <summary>The one place that decides: the Win32 call on Windows, the failure value elsewhere.</summary>
     internal static T Call<T>(Func<T> win32, T failure) => IsWindows ? win32() : failure;
 
