@@ -25,7 +25,7 @@ public class StartTests
     {
         // RalteVio as a user starts it, in its own process, with the same data folder as this one.
         string exe = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location)!,
-            "../../../../../002_RalteVio/bin/Debug/net48/RalteVio.exe"));
+            "../../../../../RalteVio/bin/Debug/net48/RalteVio.exe"));
         using var app = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --tray") { UseShellExecute = false })!;
         try
         {
