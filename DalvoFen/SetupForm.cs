@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using IOPath = System.IO.Path;
 
 namespace DalvoFen {
     internal sealed class SetupForm : Form {
@@ -14,7 +13,7 @@ namespace DalvoFen {
         private readonly string[] _steps;
         private int _step;
         private readonly Panel _host;
-        private readonly FlatBtn _close, _min;
+        private readonly ModernButton _close, _min;
         private bool _working, _success;
         private string _installDir;
 
@@ -27,7 +26,7 @@ namespace DalvoFen {
         private Label _runtimeLbl, _progTitle, _progStatus, _progPct, _doneTitle, _doneText;
         private ProgressLine _prog;
         private StatusBadge _badge;
-        private FlatBtn _doneBtn, _retryBtn;
+        private ModernButton _doneBtn, _retryBtn;
 
         private static int S(float v) { return Ui.S(v); }
 
@@ -59,9 +58,9 @@ namespace DalvoFen {
             _host = new Panel { Location = new Point(S(LeftW), S(TopH)), Size = new Size(S(ContentW) - 1, S(H - TopH) - 1), BackColor = Ui.Bg };
             Controls.Add(_host);
 
-            _min = new FlatBtn { Kind = BtnKind.Ghost, Text = "—", Location = new Point(S(728), S(8)), Size = new Size(S(38), S(30)) };
+            _min = new ModernButton { Kind = ButtonKind.Ghost, Text = "—", Location = new Point(S(728), S(8)), Size = new Size(S(38), S(30)) };
             _min.Click += (s, e) => { WindowState = FormWindowState.Minimized; };
-            _close = new FlatBtn { Kind = BtnKind.Ghost, Text = "✕", Location = new Point(S(770), S(8)), Size = new Size(S(38), S(30)) };
+            _close = new ModernButton { Kind = ButtonKind.Ghost, Text = "✕", Location = new Point(S(770), S(8)), Size = new Size(S(38), S(30)) };
             _close.Click += (s, e) => { TryClose(); };
             Controls.Add(_min);
             Controls.Add(_close);
@@ -193,8 +192,8 @@ namespace DalvoFen {
             return lb;
         }
 
-        private FlatBtn B(Panel p, string text, BtnKind kind, int x, int y, int w, int h, EventHandler click) {
-            FlatBtn b = new FlatBtn { Text = text, Kind = kind, Location = new Point(S(x), S(y)), Size = new Size(S(w), S(h)) };
+        private ModernButton B(Panel p, string text, ButtonKind kind, int x, int y, int w, int h, EventHandler click) {
+            ModernButton b = new ModernButton { Text = text, Kind = kind, Location = new Point(S(x), S(y)), Size = new Size(S(w), S(h)) };
             b.Click += click;
             p.Controls.Add(b);
             return b;
@@ -230,8 +229,8 @@ namespace DalvoFen {
             if (!String.IsNullOrEmpty(ver)) L(p, "Bilgisayarınızda RalteVio v" + ver + " kurulu. Bu sürümle güncellenecek; ayarlarınız ve geçmişiniz korunur.", 13f, FontStyle.Regular, Ui.Accent2, 40, 340, 470, 40);
             L(p, "Kurarak RalteVio'u kişisel ve ticari amaçlarla ücretsiz kullanabilirsiniz.", 12.5f, FontStyle.Regular, Ui.Dim, 40, 394, 470, 22);
 
-            B(p, "İptal", BtnKind.Secondary, 240, BtnY, 130, 44, delegate { TryClose(); });
-            B(p, "İleri  →", BtnKind.Primary, 380, BtnY, 130, 44, delegate { ShowPage(_pOptions, 1); });
+            B(p, "İptal", ButtonKind.Secondary, 240, BtnY, 130, 44, delegate { TryClose(); });
+            B(p, "İleri  →", ButtonKind.Primary, 380, BtnY, 130, 44, delegate { ShowPage(_pOptions, 1); });
         }
 
         private void BuildOptions() {
@@ -241,7 +240,7 @@ namespace DalvoFen {
             L(p, "Kurulum klasörü", 13f, FontStyle.Bold, Ui.Dim, 40, 72, 300, 20);
             _dir = new TextBox { Text = Logic.DefaultDir(), Font = Ui.F(14f), BackColor = Ui.Card, ForeColor = Ui.Text, BorderStyle = BorderStyle.FixedSingle, Location = new Point(S(40), S(96)), Size = new Size(S(370), S(30)) };
             p.Controls.Add(_dir);
-            B(p, "Gözat…", BtnKind.Secondary, 418, 94, 92, 32, delegate { Browse(); });
+            B(p, "Gözat…", ButtonKind.Secondary, 418, 94, 92, 32, delegate { Browse(); });
 
             _optDesktop = Opt(p, "Masaüstü kısayolu oluştur", "Masaüstüne RalteVio simgesi ekler", true, 140);
             _optMenu = Opt(p, "Başlat menüsüne ekle", "Başlat menüsünde RalteVio görünür", true, 202);
@@ -252,10 +251,10 @@ namespace DalvoFen {
             bool have = Logic.RuntimeInstalled();
             _runtimeLbl = L(p, have ? "✓  .NET " + Logic.RuntimeVersion() + " Masaüstü Çalışma Zamanı kurulu" : "↓  .NET " + Logic.RuntimeVersion() + " Masaüstü Çalışma Zamanı otomatik indirilecek (~60 MB)", 12.5f, FontStyle.Regular, have ? Ui.Success : Ui.Accent2, 40, 456, 470, 22);
 
-            B(p, "←  Geri", BtnKind.Secondary, 240, BtnY, 130, 44, delegate { ShowPage(_pWelcome, 0); });
+            B(p, "←  Geri", ButtonKind.Secondary, 240, BtnY, 130, 44, delegate { ShowPage(_pWelcome, 0); });
             // The button caption is picked once, when the page is built: "Güncelle" if any
             // installed version is found, otherwise "Kur".
-            B(p, Logic.InstalledVersion() != null ? "Güncelle" : "Kur", BtnKind.Primary, 380, BtnY, 130, 44, delegate { StartInstall(); });
+            B(p, Logic.InstalledVersion() != null ? "Güncelle" : "Kur", ButtonKind.Primary, 380, BtnY, 130, 44, delegate { StartInstall(); });
         }
 
         private void BuildConfirm() {
@@ -268,8 +267,8 @@ namespace DalvoFen {
             L(p, "Konum: " + dir, 12.5f, FontStyle.Regular, Ui.Dim, 40, 140, 470, 22);
             _optRemoveData = Opt(p, "Ayarları ve yükleme geçmişini de sil", "%AppData%\\RalteVio klasörü kaldırılır", false, 182);
 
-            B(p, "İptal", BtnKind.Secondary, 240, BtnY, 130, 44, delegate { Close(); });
-            B(p, "Kaldır", BtnKind.Danger, 380, BtnY, 130, 44, delegate { StartUninstall(); });
+            B(p, "İptal", ButtonKind.Secondary, 240, BtnY, 130, 44, delegate { Close(); });
+            B(p, "Kaldır", ButtonKind.Danger, 380, BtnY, 130, 44, delegate { StartUninstall(); });
         }
 
         private void BuildProgress() {
@@ -290,10 +289,10 @@ namespace DalvoFen {
             _doneTitle = L(p, "", 27f, FontStyle.Bold, Ui.Text, 40, 128, 470, 42);
             _doneText = L(p, "", 14.5f, FontStyle.Regular, Ui.Dim, 40, 176, 470, 200);
 
-            _retryBtn = B(p, "Tekrar dene", BtnKind.Secondary, 240, BtnY, 130, 44, delegate {
+            _retryBtn = B(p, "Tekrar dene", ButtonKind.Secondary, 240, BtnY, 130, 44, delegate {
                 if (_mode == SetupMode.Install) ShowPage(_pOptions, 1); else ShowPage(_pConfirm, 0);
             });
-            _doneBtn = B(p, "Bitir", BtnKind.Primary, 380, BtnY, 130, 44, delegate {
+            _doneBtn = B(p, "Bitir", ButtonKind.Primary, 380, BtnY, 130, 44, delegate {
                 // Launch happens only after a successful install with the launch option ticked. In
                 // uninstall mode the && check on _mode stops evaluation before the null _optLaunch
                 // is read.
@@ -314,7 +313,7 @@ namespace DalvoFen {
                 // A folder that does not already end in "RalteVio" gets that subfolder added. For
                 // example, picking C:\Apps gives C:\Apps\RalteVio, so files never spill straight
                 // into the chosen parent.
-                if (!p.TrimEnd(IOPath.DirectorySeparatorChar).EndsWith("RalteVio", StringComparison.OrdinalIgnoreCase)) p = IOPath.Combine(p, "RalteVio");
+                if (!p.TrimEnd(Path.DirectorySeparatorChar).EndsWith("RalteVio", StringComparison.OrdinalIgnoreCase)) p = Path.Combine(p, "RalteVio");
                 _dir.Text = p;
             }
         }
@@ -351,8 +350,8 @@ namespace DalvoFen {
                 // rejects bare drive roots such as "C:\". An empty exception is thrown only to
                 // reach the shared warning below. GetFullPath can also throw on malformed paths,
                 // and that lands in the same place.
-                if (dir.Length < 4 || !IOPath.IsPathRooted(dir)) throw new Exception();
-                dir = IOPath.GetFullPath(dir);
+                if (dir.Length < 4 || !Path.IsPathRooted(dir)) throw new Exception();
+                dir = Path.GetFullPath(dir);
             } catch {
                 MessageBox.Show(this, "Geçerli bir kurulum klasörü seçin.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
