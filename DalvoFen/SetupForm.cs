@@ -17,7 +17,7 @@ namespace DalvoFen {
         private bool _working, _success;
         private string _installDir;
 
-        // welcome page
+        // pages
         private Panel _pWelcome, _pOptions, _pConfirm, _pProgress, _pDone;
         // options page
         private TextBox _dir;
@@ -158,8 +158,8 @@ namespace DalvoFen {
                     using (SolidBrush w = new SolidBrush(Color.White)) g.FillEllipse(w, dot);
                     // The tick points are fractions of the dot size, so the check mark scales with
                     // DPI.
-                    Pen sp = new Pen(Color.FromArgb(108, 72, 255), S(2.4f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
-                    using (Pen p2 = sp) g.DrawLines(p2, new[] { new PointF(dot.X + dot.Width * 0.28f, dot.Y + dot.Height * 0.52f), new PointF(dot.X + dot.Width * 0.44f, dot.Y + dot.Height * 0.67f), new PointF(dot.X + dot.Width * 0.72f, dot.Y + dot.Height * 0.36f) });
+                    using (Pen sp = new Pen(Color.FromArgb(108, 72, 255), S(2.4f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
+                        g.DrawLines(sp, new[] { new PointF(dot.X + dot.Width * 0.28f, dot.Y + dot.Height * 0.52f), new PointF(dot.X + dot.Width * 0.44f, dot.Y + dot.Height * 0.67f), new PointF(dot.X + dot.Width * 0.72f, dot.Y + dot.Height * 0.36f) });
                 } else {
                     using (SolidBrush d = new SolidBrush(current ? Color.White : Color.FromArgb(50, 255, 255, 255))) g.FillEllipse(d, dot);
                     using (Font nf = Ui.F(12.5f, FontStyle.Bold))
@@ -448,10 +448,8 @@ namespace DalvoFen {
                 RectangleF badge = new RectangleF(0f, (Height - d) / 2f, d, d);
                 using (GraphicsPath path = Ui.Round(badge, Ui.S(7f)))
                 using (LinearGradientBrush g2 = Ui.Grad(badge, 35f)) g.FillPath(g2, path);
-                // The pen is created outside the using statement but is disposed by it through the
-                // alias.
-                Pen p = new Pen(Color.White, Ui.S(2.2f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
-                using (Pen pen = p) g.DrawLines(pen, new[] { new PointF(badge.X + d * 0.27f, badge.Y + d * 0.52f), new PointF(badge.X + d * 0.44f, badge.Y + d * 0.68f), new PointF(badge.X + d * 0.74f, badge.Y + d * 0.34f) });
+                using (Pen pen = new Pen(Color.White, Ui.S(2.2f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
+                    g.DrawLines(pen, new[] { new PointF(badge.X + d * 0.27f, badge.Y + d * 0.52f), new PointF(badge.X + d * 0.44f, badge.Y + d * 0.68f), new PointF(badge.X + d * 0.74f, badge.Y + d * 0.34f) });
                 using (Font f = Ui.F(14.5f))
                     TextRenderer.DrawText(g, Text, f, new Rectangle(Ui.S(36f), 0, Width - Ui.S(36f), Height), Ui.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             }

@@ -16,7 +16,7 @@ namespace RalteVio
         private MainForm _main;
         private bool _busy;
         private static AppSettings S => SettingsStore.Current;
-        private readonly System.Collections.Generic.List<int> _registered = new System.Collections.Generic.List<int>();
+        private readonly List<int> _registered = new List<int>();
 
         public TrayApp(bool showMain, bool captureNow)
         {
@@ -86,10 +86,8 @@ namespace RalteVio
                 var delay = new ToolStripMenuItem("Gecikmeli yakalama") { ForeColor = Theme.Text };
                 foreach (int sec in new[] { 3, 5, 10 })
                 {
-                    // Each click handler keeps its own copy of the delay value.
-                    int secCopy = sec;
                     var it = new ToolStripMenuItem(sec + " saniye") { ForeColor = Theme.Text };
-                    it.Click += (o, a) => StartCapture(CaptureMode.Region, secCopy, true);
+                    it.Click += (o, a) => StartCapture(CaptureMode.Region, sec, true);
                     delay.DropDownItems.Add(it);
                 }
                 delay.DropDown.Renderer = new DarkMenuRenderer();
@@ -182,7 +180,7 @@ namespace RalteVio
             // Clears previously registered ids first, so re-registration after a settings change
             // never leaves stale or duplicate ids.
             UnregisterHotkeys();
-            var failed = new System.Collections.Generic.List<string>();
+            var failed = new List<string>();
             void Reg(int id, HotkeySetting h)
             {
                 if (h == null || h.IsEmpty) return;
@@ -367,9 +365,8 @@ namespace RalteVio
                 ImageUtil.Save(bmp, path, S.JpegQuality);
                 Bitmap prev;
                 using (var thumb = ImageUtil.Thumb(bmp, 200, 140)) prev = ImageUtil.Clone(thumb);
-                string saved = path;
                 ToastForm.Notify(ToastKind.Success, "Kaydedildi", Path.GetFileName(path), prev, 5,
-                    ("Klasörde göster", () => Shell.SelectFile(saved)));
+                    ("Klasörde göster", () => Shell.SelectFile(path)));
             }
             catch (Exception ex)
             {
