@@ -133,7 +133,7 @@ namespace DalvoFen {
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
 
             Rectangle side = new Rectangle(0, 0, S(LeftW), ClientSize.Height);
-            using (LinearGradientBrush lg = new LinearGradientBrush(side, Color.FromArgb(108, 72, 255), Color.FromArgb(8, 120, 150), 70f)) {
+            using (LinearGradientBrush lg = new LinearGradientBrush(side, Theme.Accent, Color.FromArgb(8, 120, 150), 70f)) {
                 g.FillRectangle(lg, side);
             }
             using (SolidBrush deco = new SolidBrush(Color.FromArgb(28, 255, 255, 255))) {
@@ -158,12 +158,12 @@ namespace DalvoFen {
                     using (SolidBrush w = new SolidBrush(Color.White)) g.FillEllipse(w, dot);
                     // The tick points are fractions of the dot size, so the check mark scales with
                     // DPI.
-                    using (Pen sp = new Pen(Color.FromArgb(108, 72, 255), S(2.4f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
+                    using (Pen sp = new Pen(Theme.Accent, S(2.4f)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
                         g.DrawLines(sp, new[] { new PointF(dot.X + dot.Width * 0.28f, dot.Y + dot.Height * 0.52f), new PointF(dot.X + dot.Width * 0.44f, dot.Y + dot.Height * 0.67f), new PointF(dot.X + dot.Width * 0.72f, dot.Y + dot.Height * 0.36f) });
                 } else {
                     using (SolidBrush d = new SolidBrush(current ? Color.White : Color.FromArgb(50, 255, 255, 255))) g.FillEllipse(d, dot);
                     using (Font nf = Ui.F(12.5f, FontStyle.Bold))
-                    using (SolidBrush nb = new SolidBrush(current ? Color.FromArgb(108, 72, 255) : Color.White))
+                    using (SolidBrush nb = new SolidBrush(current ? Theme.Accent : Color.White))
                     using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }) g.DrawString((i + 1).ToString(), nf, nb, dot, sf);
                 }
                 if (i < _steps.Length - 1) using (Pen conn = new Pen(Color.FromArgb(70, 255, 255, 255), 1.5f)) g.DrawLine(conn, dot.X + dot.Width / 2f, dot.Bottom + S(3), dot.X + dot.Width / 2f, dot.Bottom + S(15));
