@@ -66,7 +66,7 @@ static class Api
         }
     }
 
-    private static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions Opt = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>
     /// Any JSON that cannot be parsed becomes null, so callers fall back to the status-code
@@ -74,7 +74,7 @@ static class Api
     /// </summary>
     private static T? Parse<T>(string body) where T : class
     {
-        try { return JsonSerializer.Deserialize<T>(body, J); } catch { return null; }
+        try { return JsonSerializer.Deserialize<T>(body, Opt); } catch { return null; }
     }
 
     private static string StatusText(HttpStatusCode code)
