@@ -197,7 +197,7 @@ sealed class BlurShape : Shape, IDisposable
         // The minimum of 1 keeps the bitmap valid when the region is smaller than one block; the
         // whole area then becomes a single colour.
         int sw = Math.Max(1, r.Width / block), sh = Math.Max(1, r.Height / block);
-        var small = new Bitmap(sw, sh, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        var small = new Bitmap(sw, sh, PixelFormat.Format32bppPArgb);
         small.SetResolution(96f, 96f);
         using var gs = Graphics.FromImage(small);
         using var a = new ImageAttributes();

@@ -260,7 +260,7 @@ internal class Tile : Control
         using (var ipath = Theme.Round(iconRect, 10 * dpi))
         using (var br = Theme.AccentBrush(iconRect)) g.FillPath(br, ipath);
         var fmt = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
-        using (var gf = new Font("Segoe MDL2 Assets", 14f)) TextRenderer.DrawText(g, Glyph ?? "", gf, System.Drawing.Rectangle.Round(iconRect), Color.White, fmt);
+        using (var gf = new Font("Segoe MDL2 Assets", 14f)) TextRenderer.DrawText(g, Glyph ?? "", gf, Rectangle.Round(iconRect), Color.White, fmt);
 
         var fmtL = TextFormatFlags.Left | TextFormatFlags.Top | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding |
                    TextFormatFlags.EndEllipsis;
