@@ -313,8 +313,8 @@ namespace RalteVio
                     break;
                 case CaptureAction.Pin:
                     ToastForm.CloseCurrent();
-                    // Offset by one pixel, presumably for the pin window's border, so the image
-                    // lines up with where it was captured.
+                    // Offset by one pixel for the pin window's border, so the image lines up with
+                    // where it was captured.
                     new PinForm(r.Image, new Point(r.ScreenRegion.X - 1, r.ScreenRegion.Y - 1)).Show();
                     break;
                 default:
