@@ -55,9 +55,7 @@ public class CaptureTests
         S.ShowNotifications = true;
         ToastForm.CloseCurrent();
         new DrawnScreen().Show();
-        var app = new TrayApp(false, false);
-        try { await job(app); }
-        finally { app.ExitApp(); }
+        await Ui.WithApp(false, job);
     });
 
     [Fact]

@@ -60,6 +60,14 @@ internal static class Ui
         }
     }
 
+    /// <summary>Runs a job with a running TrayApp, as Program.Main starts it, and exits the app after.</summary>
+    public static async Task WithApp(bool showMain, Func<TrayApp, Task> job)
+    {
+        var app = new TrayApp(showMain, false);
+        try { await job(app); }
+        finally { app.ExitApp(); }
+    }
+
     public static T? Open<T>() where T : Form => Application.OpenForms.OfType<T>().FirstOrDefault(f => !f.IsDisposed);
 
     /// <summary>The title and text of the toast on screen, or null.</summary>

@@ -79,8 +79,7 @@ public class HostTests : IClassFixture<Hosts>
     {
         At(_hosts.Main, async () =>
         {
-            var app = new TrayApp(false, false);
-            try
+            await Ui.WithApp(false, async app =>
             {
                 S.AutoCopyLink = true;
                 app.UploadImage(Shot(), null!, null!);
@@ -99,8 +98,7 @@ public class HostTests : IClassFixture<Hosts>
                 Assert.DoesNotContain(History.Items, i => i.Id == item.Id);
                 await app.DeleteUpload(item.Id, item.DeleteToken);
                 Assert.Equal("Silindi", Ui.Toast()!.Value.Title);
-            }
-            finally { app.ExitApp(); }
+            });
         });
     }
 
@@ -116,14 +114,12 @@ public class HostTests : IClassFixture<Hosts>
         noise.UnlockBits(bits);
         At(_hosts.Main, async () =>
         {
-            var app = new TrayApp(false, false);
-            try
+            await Ui.WithApp(false, async app =>
             {
                 app.UploadImage(noise, null!, null!);
                 await Ui.Until(() => Ui.Toast()?.Title is "Link kopyalandı" or "Yüklendi", 60000);
                 Assert.EndsWith(".jpg", History.Items.First().Direct);
-            }
-            finally { app.ExitApp(); }
+            });
         });
     }
 
@@ -175,8 +171,7 @@ public class HostTests : IClassFixture<Hosts>
     {
         At(_hosts.Main, async () =>
         {
-            var app = new TrayApp(false, false);
-            try
+            await Ui.WithApp(false, async app =>
             {
                 await app.CheckUpdates(false);
                 Assert.Equal("Yeni sürüm: 9.9.9", Ui.Toast()?.Title);
@@ -189,8 +184,7 @@ public class HostTests : IClassFixture<Hosts>
                 S.ServerUrl = _hosts.Limited;                                // no version offered
                 await app.CheckUpdates(true);
                 Assert.Equal("Güncel", Ui.Toast()?.Title);
-            }
-            finally { app.ExitApp(); }
+            });
         });
     }
 

@@ -24,9 +24,7 @@ public class IntegrationTests
         S.ShowNotifications = true;
         S.FirstRunDone = true;
         ToastForm.CloseCurrent();
-        var app = new TrayApp(true, false);
-        try { await job(app, Ui.Open<MainForm>()!); }
-        finally { app.ExitApp(); }
+        await Ui.WithApp(true, app => job(app, Ui.Open<MainForm>()!));
     });
 
     private static int? SnippingKey()
